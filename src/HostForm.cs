@@ -135,7 +135,7 @@ sealed class HostForm : Form
 
         _web.CoreWebView2.NavigationCompleted += async (s, e) =>
         {
-            if (e.IsSuccess) return;
+            if (e.IsSuccess) { _pendingUrl = null; return; }
             // Only a failed navigation to the chosen app URL triggers a new decision. Failures of
             // pages the user opened later are ignored. Clearing _pendingUrl first means one
             // failure causes one retry.

@@ -144,4 +144,16 @@ public sealed class HostFormTests : IDisposable
         WaitFor("<h1>/ 200</h1>");
         Assert.Equal(4, Requests("/"));
     }
+
+    [Fact]
+    public void AFailedLaterPageStartsNoNewDecision()
+    {
+        Start((n, path) => path == "/missing" ? 404 : 200);
+        WaitFor("<h1>/ 200</h1>");
+        Click("http://127.0.0.1:3100/missing");
+        WaitFor("<h1>/missing 404</h1>");
+        Thread.Sleep(1500);
+        Assert.Contains("<h1>/missing 404</h1>", Shown());
+        Assert.Equal(2, Requests("/"));
+    }
 }
