@@ -92,7 +92,6 @@ namespace Microsoft.Web.WebView2.WinForms
 
         internal void Show(string html, Uri source)
         {
-            SuspendLayout();
             while (Controls.Count > 1) Controls[1].Dispose();
             _text.Text = html;
             foreach (Match a in Regex.Matches(html, "<a\\b[^>]*>", RegexOptions.IgnoreCase))
@@ -104,7 +103,7 @@ namespace Microsoft.Web.WebView2.WinForms
                 link.LinkClicked += (s, e) => CoreWebView2.RequestNewWindow(uri);
                 Controls.Add(link);
             }
-            ResumeLayout();
+            PerformLayout();
         }
     }
 }
