@@ -155,7 +155,7 @@ sealed class HostForm : Form
         Uri.Compare(target, new Uri(baseUrl), UriComponents.SchemeAndServer,
             UriFormat.Unescaped, StringComparison.OrdinalIgnoreCase) == 0;
 
-    static void KillStaleWebViews(string userData)
+    static void KillStaleWebViews(string appData)
     {
         try
         {
@@ -167,7 +167,7 @@ sealed class HostForm : Form
                 if (cl == null) continue;
                 // Any WebView2 process whose command line mentions the app data folder or one of
                 // these names is killed, even ones not started by this instance.
-                if (cl.IndexOf(userData, StringComparison.OrdinalIgnoreCase) >= 0 ||
+                if (cl.IndexOf(appData, StringComparison.OrdinalIgnoreCase) >= 0 ||
                     cl.IndexOf("JalneTra", StringComparison.OrdinalIgnoreCase) >= 0 ||
                     cl.IndexOf("LAWNSE~", StringComparison.OrdinalIgnoreCase) >= 0)
                 {
